@@ -48,6 +48,10 @@ namespace EPiServer.AvataxConnector.Models
         public string CatalogItemField_ItemCode { get; set; }
         public string CatalogItemField_TaxCode { get; set; }
         /// <summary>
+        /// The ship-from address of shipments whose fulfillment warehouse is unknown.
+        /// </summary>
+        public Avalara.AvaTax.RestClient.AddressLocationInfo OriginAddress { get; set; }
+        /// <summary>
         /// Stored as the enum name "Upper"; AddressFactory parses it back with Enum.TryParse, so an
         /// unparsable value becomes default(TextCase).
         /// </summary>

@@ -272,14 +272,15 @@ namespace EPiServer.Shell.Navigation
         public string Url { get; }
     }
 
-    public class SectionMenuItem : MenuItem
-    {
-        public SectionMenuItem(string text, string path) : base(text, path, null) { }
-    }
-
     public class UrlMenuItem : MenuItem
     {
         public UrlMenuItem(string text, string path, string url) : base(text, path, url) { }
+    }
+
+    /// <summary>A heading for the items below its path; it has no link of its own.</summary>
+    public class SectionMenuItem : UrlMenuItem
+    {
+        public SectionMenuItem(string text, string path) : base(text, path, null) { }
     }
 
     public interface IMenuProvider

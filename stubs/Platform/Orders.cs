@@ -209,14 +209,17 @@ namespace Mediachase.Commerce.Orders
         public bool IsShippingTaxUpToDate { get; set; }
     }
 
-    /// <summary>The one concrete form class, used for order forms and return forms alike.</summary>
-    public class OrderForm : IReturnOrderForm
+    public class OrderForm : IOrderForm
     {
         public int OrderFormId { get; set; }
         public IOrderGroup ParentOrderGroup { get; set; }
         public IOrderGroup Parent => ParentOrderGroup;
         public ICollection<IShipment> Shipments { get; } = new List<IShipment>();
         public Hashtable Properties { get; } = new Hashtable();
+    }
+
+    public class ReturnOrderForm : OrderForm, IReturnOrderForm
+    {
         public ReturnFormStatus Status { get; set; } = ReturnFormStatus.AwaitingCompletion;
         public int? OriginalOrderFormId { get; set; }
     }
