@@ -20,7 +20,10 @@ namespace Web
         protected void Application_Start()
         {
             new InitializationEngine(typeof(InitializeAvaTax).Assembly).Initialize();
-            RouteTable.Routes.MapRoute("Avatax", Paths.ToResource("AvaTax", "AvataxConfiguration").TrimStart('/') + "/{action}",
+            var path = Paths.ToResource("AvaTax", "AvataxConfiguration").TrimStart('/');
+            // The menu links to ".../ping"; file names are case-sensitive here, so the view name is fixed.
+            RouteTable.Routes.MapRoute("AvataxPing", path + "/ping", new { controller = "AvataxConfiguration", action = "Ping" });
+            RouteTable.Routes.MapRoute("Avatax", path + "/{action}",
                 new { controller = "AvataxConfiguration", action = "Index" });
             RouteTable.Routes.MapRoute("Start", "", new { controller = "Start", action = "Index" });
         }
