@@ -1,7 +1,7 @@
 /*
  * Works out tax for a return form against its parent purchase order through AvataxManager. Returns
  * whose shipments all lack an address, and forms that are not a concrete OrderForm, get zero. A
- * completed return voids its document and reports the absolute total. Other returns take the
+ * completed return keeps its document and reports its stored absolute total. Other returns take the
  * manager's calculated return tax, and any other parent type throws.
  */
 using EPiServer.AvataxConnector.Models;
@@ -47,7 +47,7 @@ namespace EPiServer.AvataxConnector
             {
                 if (returnOrderForm.Status == ReturnFormStatus.Complete)
                 {
-                    var taxResult = _avataxManager.CancelTaxAsync(returnOrderForm, CancelTaxRequest.CancelCodeValues.DocVoided).GetAwaiter().GetResult();
+                    var taxResult = _avataxManager.GetSavedTaxResult(returnOrderForm);
                     // Math.Abs makes a negative total positive, e.g. -4.50 becomes 4.50; a null
                     // result or Response gives 0.
                     return new Money(Math.Abs(taxResult?.Response?.totalTax ?? 0), currency);

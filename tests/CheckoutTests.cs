@@ -48,13 +48,15 @@ namespace AvataxConnector.Tests
         }
 
         [Fact]
-        public void Return_TaxesReturnedItems_CompletedReturnVoidsDocument()
+        public void Return_TaxesReturnedItems_CompletedReturnKeepsDocument()
         {
             var order = Order();
             order.Run("order");
             Assert.Contains("tax total: 1.81 USD", order.Run("return"));
             Assert.Equal(1.81m, Tax(order.ReturnForm.GetAllReturnLineItems().Single()));
-            Assert.Contains("ReturnInvoice Cancelled", order.Run("complete-return"));
+            var completed = order.Run("complete-return");
+            Assert.Contains("tax total: 1.81 USD", completed);
+            Assert.Contains("ReturnInvoice Committed", completed);
         }
 
         [Fact]
@@ -132,11 +134,13 @@ namespace AvataxConnector.Tests
             contact.Properties.Add(new EntityObjectProperty("Number", 42L));
             contact.Properties.Add(new EntityObjectProperty("Empty", ""));
             contact.Properties.Add(new EntityObjectProperty("Count", 7));
+            contact.Properties.Add(new EntityObjectProperty("Rate", 1.5m));
             Assert.Equal("d", accessor.GetCustomerField(null, "Number", "d"));
             Assert.Equal("d", accessor.GetCustomerField(contact, "Missing", "d"));
             Assert.Equal("d", accessor.GetCustomerField(contact, "Empty", "d"));
             Assert.Equal("42", accessor.GetCustomerField(contact, "number", "d"));
-            Assert.Throws<System.Exception>(() => accessor.GetCustomerField(contact, "Count", "d"));
+            Assert.Equal("7", accessor.GetCustomerField(contact, "Count", "d"));
+            Assert.Throws<System.Exception>(() => accessor.GetCustomerField(contact, "Rate", "d"));
         }
     }
 }

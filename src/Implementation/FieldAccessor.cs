@@ -1,7 +1,7 @@
 /*
  * Reads a named property from a customer contact or a catalog content item and returns it as text,
  * falling back to a caller-supplied default. Both lookups share ConvertToString, which turns null
- * or an empty string into null, passes strings through, formats long and Guid values, and throws
+ * or an empty string into null, passes strings through, formats int, long and Guid values, and throws
  * for any other type. Each lookup then wraps that failure in a new exception that names the field.
  */
 using System;
@@ -118,12 +118,12 @@ namespace EPiServer.AvataxConnector.Implementation
             {
                 result = (string)value;
             }
-            else if (value is long)
+            else if (value is long || value is int)
             {
-                // Only long is matched, so int and other numeric types fall through to the throw
-                // below; 42L becomes "42", and the invariant culture keeps the text independent of
-                // the server locale.
-                result = ((long)value).ToString(CultureInfo.InvariantCulture);
+                // Integers of 32 or 64 bits are formatted; other numeric types fall through to the
+                // throw below. 42L becomes "42", and the invariant culture keeps the text
+                // independent of the server locale.
+                result = Convert.ToInt64(value).ToString(CultureInfo.InvariantCulture);
             }
             else if (value is Guid)
             {
