@@ -40,6 +40,7 @@ namespace EPiServer.AvataxConnector.Controllers
         }
 
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult Update()
         {
             var config = _avatax.GetConfiguration() ?? new AvataxConfiguration();
