@@ -141,16 +141,16 @@ namespace EPiServer.AvataxConnector
                 // Creates or adjusts the transaction for the request's document code; the request
                 // and response are paired so that a later call can compare against the stored
                 // request.
-                var serializedResponse = await _avaTaxClientFactory.GetClient().CreateOrAdjustTransactionAsync(null, request).ConfigureAwait(false);
+                var response = await _avaTaxClientFactory.GetClient().CreateOrAdjustTransactionAsync(null, request).ConfigureAwait(false);
                 taxResult = new GetTaxResult()
                 {
                     Request = request,
-                    Response = serializedResponse
+                    Response = response
                 };
 
                 if (configuration.EnableLogging)
                 {
-                    _logger.Information($"AVATAX REQUEST:{request}\nAVATAX RESPONSE:{serializedResponse}");
+                    _logger.Information($"AVATAX REQUEST:{request}\nAVATAX RESPONSE:{response}");
                 }
             }
             catch (AvaTaxError ex)
@@ -296,13 +296,13 @@ namespace EPiServer.AvataxConnector
                 CancelCode = cancellationCode
             };
 
-            TransactionModel serializedResponse = null;
+            TransactionModel response = null;
 
             try
             {
                 // The company and document code come from the stored request, so the voided
                 // document is the one last sent for this form.
-                serializedResponse = await _avaTaxClientFactory.GetClient()
+                response = await _avaTaxClientFactory.GetClient()
                     .VoidTransactionAsync(
                         taxResult.Request.createTransactionModel.companyCode,
                         taxResult.Request.createTransactionModel.code,
@@ -323,21 +323,21 @@ namespace EPiServer.AvataxConnector
 
             // Only a successful void clears the stored request and replaces the response. After a
             // service error the form keeps its old values and the result has a null response.
-            if (serializedResponse != null)
+            if (response != null)
             {
                 orderForm.Properties[AvataxConfiguration.AvataxRequestName] = null;
-                orderForm.Properties[AvataxConfiguration.AvataxResponseName] = serializedResponse.ToString();
+                orderForm.Properties[AvataxConfiguration.AvataxResponseName] = response.ToString();
             }
 
             var cancellationResult = new CancelTaxResult
             {
                 Request = cancellationRequest,
-                Response = serializedResponse
+                Response = response
             };
 
             if (configuration.EnableLogging)
             {
-                _logger.Information($"AVATAX REQUEST:{cancellationRequest}\nAVATAX RESPONSE:{serializedResponse}");
+                _logger.Information($"AVATAX REQUEST:{cancellationRequest}\nAVATAX RESPONSE:{response}");
             }
 
             return cancellationResult;
@@ -425,14 +425,14 @@ namespace EPiServer.AvataxConnector
 
             // The comparison is against the parsed stored result, and the first flag pair whose
             // rebuilt request passes IsSameRequest ends the search with true.
-            var taxRequest = _taxDocumentFactory.GetSavedTaxResult(orderForm);
+            var savedTaxResult = _taxDocumentFactory.GetSavedTaxResult(orderForm);
 
             foreach (var combination in combinations)
             {
                 var request = _taxDocumentFactory.CreateTaxRequest(orderGroup, orderForm, combination.Item1, combination.Item2);
                 if (request != null)
                 {
-                    if (IsSameRequest(taxRequest?.Request, request))
+                    if (IsSameRequest(savedTaxResult?.Request, request))
                     {
                         isRequestCurrent = true;
                         break;
@@ -455,12 +455,12 @@ namespace EPiServer.AvataxConnector
                 _logger.Error(ex.Message, ex);
                 // Any failure is logged and turned into a result with authenticated set to false
                 // and authentication type None, so callers get a value instead of an exception.
-                return await Task.FromResult(new PingResultModel()
+                return new PingResultModel()
                 {
                     version = "22.5.0",
                     authenticated = false,
                     authenticationType = AuthenticationTypeId.None
-                });
+                };
             }
         }
 

@@ -50,34 +50,34 @@ namespace EPiServer.AvataxConnector
             // The lambda calls the three-argument constructor explicitly; AddressFactory also has
             // a two-argument constructor that resolves its dependencies through the global
             // locator.
-            context.Services.AddSingleton<AddressFactory>((af) => { 
-                var avaTaxClientFactory = af.GetRequiredService<AvaTaxClientFactory>();
-                var taxConfigurationFactory = af.GetRequiredService<AvaTaxConfigurationFactory>();
-                var fulfillmentwarehouse = af.GetRequiredService<IFulfillmentWarehouseProcessor>();
+            context.Services.AddSingleton<AddressFactory>((serviceProvider) => { 
+                var avaTaxClientFactory = serviceProvider.GetRequiredService<AvaTaxClientFactory>();
+                var taxConfigurationFactory = serviceProvider.GetRequiredService<AvaTaxConfigurationFactory>();
+                var fulfillmentWarehouseProcessor = serviceProvider.GetRequiredService<IFulfillmentWarehouseProcessor>();
 
-                return new AddressFactory(avaTaxClientFactory, taxConfigurationFactory, fulfillmentwarehouse); 
+                return new AddressFactory(avaTaxClientFactory, taxConfigurationFactory, fulfillmentWarehouseProcessor); 
             });
             // TaxDocumentFactory gets the same singleton AddressFactory, client factory and
             // configuration factory as every other consumer, so all service calls read one
             // configuration source.
-            context.Services.AddSingleton<TaxDocumentFactory>((tdf) => {
+            context.Services.AddSingleton<TaxDocumentFactory>((serviceProvider) => {
 
-                var contentRepository = tdf.GetRequiredService<IContentRepository>();
-                var referenceConverter = tdf.GetRequiredService<ReferenceConverter>();
-                var fieldAccessor = tdf.GetRequiredService<FieldAccessor>();
-                var addressFactory = tdf.GetRequiredService<AddressFactory>();
-                var avaTaxClientFactory = tdf.GetRequiredService<AvaTaxClientFactory>();
-                var taxConfigurationFactory = tdf.GetRequiredService<AvaTaxConfigurationFactory>();
-                var marketService = tdf.GetRequiredService<IMarketService>();
+                var contentRepository = serviceProvider.GetRequiredService<IContentRepository>();
+                var referenceConverter = serviceProvider.GetRequiredService<ReferenceConverter>();
+                var fieldAccessor = serviceProvider.GetRequiredService<FieldAccessor>();
+                var addressFactory = serviceProvider.GetRequiredService<AddressFactory>();
+                var avaTaxClientFactory = serviceProvider.GetRequiredService<AvaTaxClientFactory>();
+                var taxConfigurationFactory = serviceProvider.GetRequiredService<AvaTaxConfigurationFactory>();
+                var marketService = serviceProvider.GetRequiredService<IMarketService>();
 
                 return new TaxDocumentFactory(contentRepository, referenceConverter, fieldAccessor, addressFactory, avaTaxClientFactory, taxConfigurationFactory, marketService); 
             });
 
-            context.Services.AddSingleton<AvataxManager>((am) => {
-                var avaTaxConfigurationFactory = am.GetRequiredService<AvaTaxConfigurationFactory>();
-                var avaTaxAddressFactory = am.GetRequiredService<AddressFactory>();
-                var avaTaxDocumentFactory = am.GetRequiredService<TaxDocumentFactory>();
-                var avaTaxClientFactory = am.GetRequiredService<AvaTaxClientFactory>();
+            context.Services.AddSingleton<AvataxManager>((serviceProvider) => {
+                var avaTaxConfigurationFactory = serviceProvider.GetRequiredService<AvaTaxConfigurationFactory>();
+                var avaTaxAddressFactory = serviceProvider.GetRequiredService<AddressFactory>();
+                var avaTaxDocumentFactory = serviceProvider.GetRequiredService<TaxDocumentFactory>();
+                var avaTaxClientFactory = serviceProvider.GetRequiredService<AvaTaxClientFactory>();
 
                 return new AvataxManager(avaTaxConfigurationFactory, avaTaxAddressFactory, avaTaxDocumentFactory, avaTaxClientFactory); 
             });
@@ -109,7 +109,6 @@ namespace EPiServer.AvataxConnector
             if (!(context.Locate.Advanced.GetInstance<ICartProvider>() is CartProvider) && !isPurchaseOldOrderProvider)
                 return;
 
-            var orderContext = OrderContext.Current;
             // If the OrderFormEx meta class cannot be loaded, the two fields are not added.
             var metaClass = MetaClass.Load(metaDataContext, "OrderFormEx");
             if (metaClass != null)

@@ -84,7 +84,6 @@ namespace Mediachase.Commerce.Orders
     public class OrderContext
     {
         public static MetaDataContext MetaDataContext { get; set; }
-        public static OrderContext Current { get; } = new OrderContext();
     }
 }
 
