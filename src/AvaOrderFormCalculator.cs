@@ -87,17 +87,17 @@ namespace EPiServer.AvataxConnector
                 {
                     foreach (var lineItem in shipment.LineItems)
                     {
-                        var lineItemNew = lineItem as ILineItemCalculatedAmount;
-                        if (lineItemNew != null)
+                        var lineItemAmount = lineItem as ILineItemCalculatedAmount;
+                        if (lineItemAmount != null)
                         {
-                            lineItemNew.SalesTax = 0;
+                            lineItemAmount.SalesTax = 0;
                         }
                     }
 
-                    var shipmentNew = shipment as IShipmentCalculatedAmount;
-                    if (shipmentNew != null)
+                    var shipmentAmount = shipment as IShipmentCalculatedAmount;
+                    if (shipmentAmount != null)
                     {
-                        shipmentNew.ShippingTax = 0;
+                        shipmentAmount.ShippingTax = 0;
                     }
                 }
 

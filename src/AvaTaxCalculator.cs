@@ -29,12 +29,12 @@ namespace EPiServer.AvataxConnector
             Validator.ValidateArgNotNull("shippingAddress", shippingAddress);
             Validator.ValidateArgNotNull("basePrice", basePrice);
 
-            var hasCalculatedTax = lineItem as ILineItemCalculatedAmount;
-            if (hasCalculatedTax != null)
+            var lineItemAmount = lineItem as ILineItemCalculatedAmount;
+            if (lineItemAmount != null)
             {
                 // Returns the same stored SalesTax as GetSalesTax below; basePrice contributes
                 // only its currency.
-                return new Money(hasCalculatedTax.SalesTax, basePrice.Currency);
+                return new Money(lineItemAmount.SalesTax, basePrice.Currency);
             }
             // A line item that doesn't expose calculated amounts counts as zero tax.
             return new Money(0, basePrice.Currency);
@@ -47,12 +47,12 @@ namespace EPiServer.AvataxConnector
             Validator.ValidateArgNotNull("shippingAddress", shippingAddress);
             Validator.ValidateArgNotNull("basePrice", basePrice);
 
-            var hasCalculatedTax = lineItem as ILineItemCalculatedAmount;
-            if (hasCalculatedTax != null)
+            var lineItemAmount = lineItem as ILineItemCalculatedAmount;
+            if (lineItemAmount != null)
             {
                 // For example, a line with SalesTax 1.25 and a basePrice of 20 USD gives 1.25 USD;
                 // the price amount is ignored.
-                return new Money(hasCalculatedTax.SalesTax, basePrice.Currency);
+                return new Money(lineItemAmount.SalesTax, basePrice.Currency);
             }
             return new Money(0, basePrice.Currency);
         }
@@ -70,10 +70,10 @@ namespace EPiServer.AvataxConnector
             // zero.
             foreach (var lineItem in lineItems)
             {
-                var hasCalculatedTax = lineItem as ILineItemCalculatedAmount;
-                if (hasCalculatedTax != null)
+                var lineItemAmount = lineItem as ILineItemCalculatedAmount;
+                if (lineItemAmount != null)
                 {
-                    totalTax = totalTax + hasCalculatedTax.SalesTax;
+                    totalTax = totalTax + lineItemAmount.SalesTax;
                 }
             }
             return new Money(totalTax, currency);

@@ -13,14 +13,14 @@ using Mediachase.Commerce.Customers;
 
 namespace EPiServer.AvataxConnector.Implementation
 {
-    [ServiceConfiguration(Lifecycle = EPiServer.ServiceLocation.ServiceInstanceScope.Transient)]
+    [ServiceConfiguration(Lifecycle = ServiceInstanceScope.Transient)]
     public class FieldAccessor
     {
         /// <summary>
         /// Field names are matched ordinally and ignoring case, so a configured "TaxCode" finds a
         /// property named "taxcode".
         /// </summary>
-        private static readonly System.StringComparer FieldNameComparer = StringComparer.OrdinalIgnoreCase;
+        private static readonly StringComparer FieldNameComparer = StringComparer.OrdinalIgnoreCase;
 
         /// <summary>
         /// Obtains the value of the specified field, if it exists, and returns it as a string;

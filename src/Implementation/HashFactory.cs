@@ -20,7 +20,7 @@ namespace EPiServer.AvataxConnector.Implementation
     /// strong user-base that loves to use the FIPS-compliant libraries for their internal algorithms.  Since by default the .NET SHA1CryptoServiceProvider
     /// assembly uses Windows' FIPS-compliant SHA1 hashing library, if the environment indicates using FIPS-compliant libs, then we can do the same thing.
     /// </remarks>
-    [ServiceConfiguration(Lifecycle = EPiServer.ServiceLocation.ServiceInstanceScope.Transient)]
+    [ServiceConfiguration(Lifecycle = ServiceInstanceScope.Transient)]
     public class HashFactory
     {
         /// <summary>
@@ -60,7 +60,7 @@ namespace EPiServer.AvataxConnector.Implementation
             var sb = new StringBuilder(2 * hashResult.Length);
             foreach (var b in hashResult)
             {
-                sb.AppendFormat(b.ToString("x2"), Array.Empty<object>());
+                sb.Append(b.ToString("x2"));
             }
 
             return sb.ToString();
